@@ -126,9 +126,9 @@ namespace WinExt.Pipe
                                     }
                                     else
                                     {
-                                        // A zero-byte read means the other end has closed; pause,
-                                        // then let the IsConnected check decide whether to stop.
-                                        Thread.Sleep(100);
+                                        // A zero-byte read means the other end has closed; close
+                                        // this end too, so that the IsConnected check stops.
+                                        this._namedPipeClientStream.Close();
                                     }
                                 }
                                 else

@@ -86,7 +86,9 @@ namespace WinExt.Pipe
                     }
                     else
                     {
-                        System.Threading.Thread.Sleep(100);
+                        // A zero-byte read means the client has gone; disconnect, so that the
+                        // IsConnected check restarts the server.
+                        _namedPipeServerStream.Disconnect();
                     }
                 }
                 else
