@@ -92,7 +92,7 @@ namespace AppService
         {
             InitializeComponent();
             _currentPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            _currentPath = _currentPath.Substring(0, _currentPath.LastIndexOf('\\'));
+            _currentPath = _currentPath.Substring(0, _currentPath.LastIndexOf(Path.DirectorySeparatorChar));
         }
 
         protected override void OnStart(string[] args)
