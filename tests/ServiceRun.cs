@@ -51,7 +51,8 @@ namespace Tests
 
         public static string GetPath(int index)
         {
-            using (RegistryKey key = Open().OpenSubKey(KeyConfigs[index]))
+            using (RegistryKey rh = Open())
+            using (RegistryKey key = rh.OpenSubKey(KeyConfigs[index]))
             {
                 return key == null ? null : (string)key.GetValue("Path");
             }
