@@ -125,10 +125,16 @@ namespace Tests
             get { lock (_received) return _received.ToString(); }
         }
 
+        // How often the pipe has brought the message in all.
+        int Count(string message)
+        {
+            return Received.Split(new[] { message }, StringSplitOptions.None).Length - 1;
+        }
+
         // Waits until the pipe has brought the message count times in all.
         public void Receives(string message, int count = 1)
         {
-            Until(() => Received.Split(new[] { message }, StringSplitOptions.None).Length > count, message);
+            Until(() => Count(message) >= count, message);
         }
 
         // The register's value as the WinIo stand-in holds it, "" where it was never written.
@@ -136,6 +142,11 @@ namespace Tests
         {
             string path = Path.Combine(Registers, name);
             return File.Exists(path) ? File.ReadAllText(path).Trim() : "";
+        }
+
+        public void Write(string name, string value)
+        {
+            File.WriteAllText(Path.Combine(Registers, name), value);
         }
 
         // Waits until the register holds the value.
@@ -150,21 +161,22 @@ namespace Tests
             Receives("ACK:" + message);
         }
 
-        // Holds the key DOWN until the service broadcasts it: its start writes the keys UP again
-        // until the polling begins. Then lets the key UP and waits for that broadcast too.
+        // Holds the key DOWN until the service has broadcast it count times in all: its start
+        // writes the keys UP again until the polling begins.
         public void Press(int key, string down, int count = 1)
         {
             Until(() =>
             {
                 if (Register(Keys[key]) != "1")
-                    File.WriteAllText(Path.Combine(Registers, Keys[key]), "1");
-                return Received.Split(new[] { down }, StringSplitOptions.None).Length > count;
+                    Write(Keys[key], "1");
+                return Count(down) >= count;
             }, down);
         }
 
+        // Lets the key UP and waits until the service has broadcast that count times in all.
         public void Release(int key, string up, int count = 1)
         {
-            File.WriteAllText(Path.Combine(Registers, Keys[key]), "0");
+            Write(Keys[key], "0");
             Receives(up, count);
         }
 

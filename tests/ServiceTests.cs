@@ -37,7 +37,7 @@ namespace Tests
                 service.Press(F, "#FKEY_DOWN$");
                 // Disenable and no value: the key is not polled.
                 foreach (int key in new[] { P, M, N })
-                    File.WriteAllText(Path.Combine(service.Registers, ServiceRun.Keys[key]), "1");
+                    service.Write(ServiceRun.Keys[key], "1");
                 service.Release(F, "#FKEY_UP$");
                 service.Press(F, "#FKEY_DOWN$", 2);
                 Assert.Equal("#FKEY_DOWN$#FKEY_UP$#FKEY_DOWN$", service.Received);
