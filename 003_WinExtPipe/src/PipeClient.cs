@@ -141,7 +141,6 @@ namespace WinExt.Pipe
                                     }
                                     break;
                                 }
-                                this._isRunning = true;
                             }
                         }
                     }
@@ -153,8 +152,8 @@ namespace WinExt.Pipe
                 catch (Exception ex)
                 {
                     // Any other failure, including one during reading, ends the loop and is
-                    // reported here.
-                    if (this.OnException != null) this.OnException(this, ex);
+                    // reported here, unless Close closed the stream under the read.
+                    if (this._isRunning && this.OnException != null) this.OnException(this, ex);
                 }
             });
         }

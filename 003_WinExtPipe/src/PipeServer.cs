@@ -71,8 +71,19 @@ namespace WinExt.Pipe
                     // At most 255 bytes per read, so a longer message arrives as several
                     // OnReceived calls.
                     byte[] buffer = new byte[_maxNumberOfReaderBuffer];
-                    int num = _namedPipeServerStream.Read(
-                        buffer, 0, buffer.Length);
+                    int num;
+                    try
+                    {
+                        num = _namedPipeServerStream.Read(
+                            buffer, 0, buffer.Length);
+                    }
+                    catch (Exception)
+                    {
+                        // Stop closes the stream under a blocked Read: the loop then ends quietly.
+                        if (_isRunning)
+                            throw;
+                        return;
+                    }
                     if (num > 0)
                     {
                         // Copies only the bytes read; for example, a 40-byte read yields a 40-byte
