@@ -196,12 +196,19 @@ namespace Tests
             Process.Start("kill", "-TERM " + _process.Id).WaitForExit();
         }
 
+        // Waits until the process has ended, and returns its exit code.
+        public int ExitCode()
+        {
+            Assert.True(_process.WaitForExit(10000), "the service did not end");
+            return _process.ExitCode;
+        }
+
         public void Dispose()
         {
             _client.Close();
             if (!_process.HasExited)
                 Stop();
-            // Under Mono a service whose pipe still had a client may not exit after OnStop.
+            // A service that does not end after its stop is killed, so that no run leaves it behind.
             if (!_process.WaitForExit(5000))
                 _process.Kill();
             Directory.Delete(Folder, true);

@@ -51,6 +51,8 @@ namespace Tests
                 service.Holds(ServiceRun.Scan, "0");
                 foreach (string key in ServiceRun.Keys)
                     service.Holds(key, "0");
+                // The pipe servers stop under the connected client's read, and the process ends.
+                Assert.Equal(0, service.ExitCode());
                 Assert.Equal("", service.Log);
             }
         }

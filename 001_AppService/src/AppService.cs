@@ -83,6 +83,7 @@ namespace AppService
         uint Scan_IO_PhysAddr = 0;
 
         System.Timers.Timer _timer = new System.Timers.Timer();
+        readonly object _logLock = new object();
 
         private System.ComponentModel.IContainer components = null;
 
@@ -343,6 +344,11 @@ namespace AppService
         }
         protected override void OnStop()
         {
+            _timer.Stop();
+            for (int i = 0; i < _pipeServers.Length; i++)
+            {
+                _pipeServers[i].Stop();
+            }
 
             close_led();
 
@@ -1201,13 +1207,16 @@ namespace AppService
             if (!_isDebug)
                 return;
 
-            FileStream fs = File.Open(_currentPath + "\\Message" + DateTime.Now.ToString("yyyyMMdd") + ".log", FileMode.Append);
-            StreamWriter wr = new StreamWriter(fs, Encoding.Default);
+            // The timer and the pipe threads log alike, one at a time.
+            lock (_logLock)
+            {
+                FileStream fs = File.Open(_currentPath + "\\Message" + DateTime.Now.ToString("yyyyMMdd") + ".log", FileMode.Append);
+                StreamWriter wr = new StreamWriter(fs, Encoding.Default);
 
-            wr.Write(string.Format("{0}:{1}\r\n", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), log));
-            wr.Close();
-            fs.Close();
-            
+                wr.Write(string.Format("{0}:{1}\r\n", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), log));
+                wr.Close();
+                fs.Close();
+            }
         }
 
 
