@@ -41,13 +41,19 @@ namespace FkeySetup
             {
                 ProcessStartInfo processInfo = new ProcessStartInfo();
                 processInfo.FileName = Application.ExecutablePath;
-                // Arguments are rejoined with spaces, so an argument containing spaces reaches the
-                // elevated copy split.
-                processInfo.Arguments = string.Join(" ", args);
+                // Each argument is quoted, so one containing spaces reaches the elevated copy whole.
+                processInfo.Arguments = string.Join(" ", args.Select(arg => "\"" + arg + "\""));
                 // "runas" asks Windows to start the same executable elevated, which normally shows
                 // a consent prompt; this unelevated copy then exits.
                 processInfo.Verb = "runas";
-                Process.Start(processInfo);
+                try
+                {
+                    Process.Start(processInfo);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // The user declined the prompt: nothing starts.
+                }
                 Application.Exit();
             }
         }
