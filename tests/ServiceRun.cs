@@ -76,7 +76,7 @@ namespace Tests
         public ServiceRun(params string[] settings)
         {
             string tests = Path.GetDirectoryName(new Uri(typeof(ServiceRun).Assembly.CodeBase).LocalPath);
-            string built = Path.GetFullPath(Path.Combine(tests, "..", "..", "..", "..", "001_AppService", "bin",
+            string built = Path.GetFullPath(Path.Combine(tests, "..", "..", "..", "..", "AppService", "bin",
                 Path.GetFileName(Path.GetDirectoryName(tests)), "net48"));
             Bin = Path.Combine(Folder, "bin");
             Registers = Path.Combine(Folder, "winio");
