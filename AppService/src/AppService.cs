@@ -39,7 +39,7 @@ namespace AppService
         Boolean torch_status_Nkey = false;
 
 
-        uint _timerInterval1 = 5000;
+        uint _timerInterval = 5000;
 
         uint Torch_GPIO_ON = 0;
         uint Torch_GPIO_OFF = 0;
@@ -107,7 +107,7 @@ namespace AppService
 
 
 
-            _timerInterval1 = uint.Parse(System.Configuration.ConfigurationManager.AppSettings["GPIO_Timer"]);
+            _timerInterval = uint.Parse(System.Configuration.ConfigurationManager.AppSettings["GPIO_Timer"]);
 
             Torch_GPIO_ON = uint.Parse(System.Configuration.ConfigurationManager.AppSettings["Torch_GPIO_ON"].ToString(), System.Globalization.NumberStyles.HexNumber);
             Torch_GPIO_OFF = uint.Parse(System.Configuration.ConfigurationManager.AppSettings["Torch_GPIO_OFF"].ToString(), System.Globalization.NumberStyles.HexNumber);
@@ -146,10 +146,10 @@ namespace AppService
 
 
 
-            if (_timerInterval1 > 15000)
-                _timerInterval1 = 15000;
-            if (_timerInterval1 < 3000)
-                _timerInterval1 = 3000;
+            if (_timerInterval > 15000)
+                _timerInterval = 15000;
+            if (_timerInterval < 3000)
+                _timerInterval = 3000;
 
             if (Torch_GPIO_ON > uint.MaxValue)
                 Torch_GPIO_ON = uint.MaxValue;
@@ -373,19 +373,16 @@ namespace AppService
             {
                 try
                 {
-                    string value = "";
-                    uint Fkey_ValueL;
-                    value = this.Fkey_GPIO_PhysAddr;
-                    Fkey_ValueL = 0;
-                    ulong Fkey_stratadd = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                    uint Fkey_ValueL = 0;
+                    ulong Fkey_addr = ulong.Parse(Fkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                     if (WinIo.GetPhysLongDelegate != null)
                     {
-                        WinIo.GetPhysLongDelegate((UIntPtr)Fkey_stratadd, &Fkey_ValueL);
+                        WinIo.GetPhysLongDelegate((UIntPtr)Fkey_addr, &Fkey_ValueL);
                     }
 
-                    uint Fkey_stratdow = Fkey_GPIO_DOWN ^ Fkey_GPIO_UP;
+                    uint Fkey_mask = Fkey_GPIO_DOWN ^ Fkey_GPIO_UP;
 
-                    if ((Fkey_ValueL & Fkey_stratdow) == (Fkey_stratdow & Fkey_GPIO_DOWN))
+                    if ((Fkey_ValueL & Fkey_mask) == (Fkey_mask & Fkey_GPIO_DOWN))
                     {
                         if (check_status_Fkey == false)
                         {
@@ -482,19 +479,16 @@ namespace AppService
             {
                 try
                 {
-                    string value = "";
-                    uint Pkey_ValueL;
-                    value = Pkey_GPIO_PhysAddr;
-                    Pkey_ValueL = 0;
-                    ulong Pkey_stratadd = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                    uint Pkey_ValueL = 0;
+                    ulong Pkey_addr = ulong.Parse(Pkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                     if (WinIo.GetPhysLongDelegate != null)
                     {
-                        WinIo.GetPhysLongDelegate((UIntPtr)Pkey_stratadd, &Pkey_ValueL);
+                        WinIo.GetPhysLongDelegate((UIntPtr)Pkey_addr, &Pkey_ValueL);
                     }
 
-                    uint Pkey_stratdow = Pkey_GPIO_DOWN ^ Pkey_GPIO_UP;
+                    uint Pkey_mask = Pkey_GPIO_DOWN ^ Pkey_GPIO_UP;
 
-                    if ((Pkey_ValueL & Pkey_stratdow) == (Pkey_stratdow & Pkey_GPIO_DOWN))
+                    if ((Pkey_ValueL & Pkey_mask) == (Pkey_mask & Pkey_GPIO_DOWN))
                     {
                         if (check_status_Pkey == false)
                         {
@@ -594,19 +588,16 @@ namespace AppService
             {
                 try
                 {
-                    string value = "";
-                    uint Mkey_Value;
-                    value = Mkey_GPIO_PhysAddr;
-                    Mkey_Value = 0;
-                    ulong Mkey_stratadd = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                    uint Mkey_ValueL = 0;
+                    ulong Mkey_addr = ulong.Parse(Mkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                     if (WinIo.GetPhysLongDelegate != null)
                     {
-                        WinIo.GetPhysLongDelegate((UIntPtr)Mkey_stratadd, &Mkey_Value);
+                        WinIo.GetPhysLongDelegate((UIntPtr)Mkey_addr, &Mkey_ValueL);
                     }
 
-                    uint Mkey_stratdow = Mkey_GPIO_DOWN ^ Mkey_GPIO_UP;
+                    uint Mkey_mask = Mkey_GPIO_DOWN ^ Mkey_GPIO_UP;
 
-                    if ((Mkey_Value & Mkey_stratdow) == (Mkey_stratdow & Mkey_GPIO_DOWN))
+                    if ((Mkey_ValueL & Mkey_mask) == (Mkey_mask & Mkey_GPIO_DOWN))
                     {
                         if (check_status_Mkey == false)
                         {
@@ -705,19 +696,16 @@ namespace AppService
             {
                 try
                 {
-                    string value = "";
-                    uint Nkey_ValueL;
-                    value = Nkey_GPIO_PhysAddr;
-                    Nkey_ValueL = 0;
-                    ulong Nkey_stratadd = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                    uint Nkey_ValueL = 0;
+                    ulong Nkey_addr = ulong.Parse(Nkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                     if (WinIo.GetPhysLongDelegate != null)
                     {
-                        WinIo.GetPhysLongDelegate((UIntPtr)Nkey_stratadd, &Nkey_ValueL);
+                        WinIo.GetPhysLongDelegate((UIntPtr)Nkey_addr, &Nkey_ValueL);
                     }
 
-                    uint Nkey_stratdow = Nkey_GPIO_DOWN ^ Nkey_GPIO_UP;
+                    uint Nkey_mask = Nkey_GPIO_DOWN ^ Nkey_GPIO_UP;
 
-                    if ((Nkey_ValueL & Nkey_stratdow) == (Nkey_stratdow & Nkey_GPIO_DOWN))
+                    if ((Nkey_ValueL & Nkey_mask) == (Nkey_mask & Nkey_GPIO_DOWN))
                     {
                         if (check_status_Nkey == false)
                         {
@@ -810,13 +798,13 @@ namespace AppService
         }
 
         // Create Process
-        private void CreateProcess(string Proc)
+        private void CreateProcess(string path)
         {
             try
             {
-                if (Proc != null)
+                if (path != null)
                 {
-                    WinAPI_Interop.CreateProcess(Proc);                                        
+                    WinAPI_Interop.CreateProcess(path);                                        
                 }
             }
             catch (Exception e)
@@ -827,22 +815,22 @@ namespace AppService
         }
 
         // Join byte[]s
-        private byte[] joinByteArray(byte[] abyte1, byte[] abyte2)
+        private byte[] joinByteArray(byte[] first, byte[] second)
         {
-            if (abyte1 == null || abyte1.Length == 0)
+            if (first == null || first.Length == 0)
             {
-                return abyte2;
+                return second;
             }
 
-            if (abyte2 == null || abyte2.Length == 0)
+            if (second == null || second.Length == 0)
             {
-                return abyte1;
+                return first;
             }
 
-            byte[] abyte3 = new byte[abyte1.Length + abyte2.Length];
-            Array.Copy(abyte1, 0, abyte3, 0, abyte1.Length);
-            Array.Copy(abyte2, 0, abyte3, abyte1.Length, abyte2.Length);
-            return abyte3;
+            byte[] joined = new byte[first.Length + second.Length];
+            Array.Copy(first, 0, joined, 0, first.Length);
+            Array.Copy(second, 0, joined, first.Length, second.Length);
+            return joined;
         }
 
         // Apply service pipe broadcast
@@ -947,27 +935,24 @@ namespace AppService
             else
             {
                 
-                    byte[] data = e;
-                    if (data != null)
+                    if (e != null)
                     {
 
-                        string phyADDR = BytesToString(data);
-                        if (data.Length > 6 && data[0] == (byte)'#' && data[6] == (byte)'$')
+                        string message = BytesToString(e);
+                        if (e.Length > 6 && e[0] == '#' && e[6] == '$')
                         {
 
 
-                            string strhex = phyADDR.Substring(1, 2);
-                            string strvalue = phyADDR.Substring(4, 2);
+                            string strport = message.Substring(1, 2);
+                            string strvalue = message.Substring(4, 2);
                             try
                             {
-                                uint hexhh = uint.Parse(strhex, System.Globalization.NumberStyles.HexNumber);
-                                uint hexvalue = uint.Parse(strvalue, System.Globalization.NumberStyles.HexNumber);
-                                uint Funl1 = hexvalue;
-                                ushort portVal = (ushort)hexhh;
+                                uint port = uint.Parse(strport, System.Globalization.NumberStyles.HexNumber);
+                                uint value = uint.Parse(strvalue, System.Globalization.NumberStyles.HexNumber);
 
                                 if (WinIo.SetPortValDelegate != null)
                                 {
-                                    WinIo.SetPortValDelegate(portVal, Funl1, 1);
+                                    WinIo.SetPortValDelegate((ushort)port, value, 1);
                                 }
                             }
                             catch (Exception er)
@@ -975,24 +960,24 @@ namespace AppService
                                 writeLog("SetPortValDelegate.er:" + er);
                             }
 
-                            writeLog("SetPortValDelegate:" + phyADDR);
+                            writeLog("SetPortValDelegate:" + message);
                         }
-                        else if (data.Length > 18 && data[0] == (byte)'#' && data[18] == (byte)'$')
+                        else if (e.Length > 18 && e[0] == '#' && e[18] == '$')
                         {
 
-                            string strgpio = phyADDR.Substring(1, 8);
-                            string strvalue = phyADDR.Substring(10, 8);
+                            string straddr = message.Substring(1, 8);
+                            string strvalue = message.Substring(10, 8);
 
                             try
                             {
 
-                                uint setvalueh = uint.Parse(strvalue, System.Globalization.NumberStyles.HexNumber);
-                                ulong start = ulong.Parse(strgpio, System.Globalization.NumberStyles.HexNumber);
+                                uint value = uint.Parse(strvalue, System.Globalization.NumberStyles.HexNumber);
+                                ulong addr = ulong.Parse(straddr, System.Globalization.NumberStyles.HexNumber);
 
                                 //Write PHyAddr
                                 if (WinIo.SetPhysLongDelegate != null)
                                 {
-                                    WinIo.SetPhysLongDelegate((UIntPtr)start, setvalueh);
+                                    WinIo.SetPhysLongDelegate((UIntPtr)addr, value);
                                 }
 
                             }
@@ -1000,7 +985,7 @@ namespace AppService
                             {
                                 writeLog("SetPhysLongDelegate.er:" + er);
                             }
-                            writeLog("SetPhysLongDelegate:" + phyADDR);
+                            writeLog("SetPhysLongDelegate:" + message);
                         }
                     }
                 
@@ -1020,12 +1005,10 @@ namespace AppService
         {
             try
             {
-                string value = Torch_GPIO_PhysAddr;
-                uint set_valuel = Torch_GPIO_ON;
-                ulong strt_addr = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Torch_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr, set_valuel);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Torch_GPIO_ON);
                 }
             }
             catch (Exception e)
@@ -1040,12 +1023,10 @@ namespace AppService
         {
             try
             {
-                string value = Torch_GPIO_PhysAddr;
-                uint set_valuel = Torch_GPIO_OFF;
-                ulong strt_addr = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Torch_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr, set_valuel);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Torch_GPIO_OFF);
                 }
 
             }
@@ -1060,12 +1041,10 @@ namespace AppService
         {
             try
             {
-                string value = Scan_GPIO_PhysAddr;
-                uint set_valuel1 = Scan_GPIO_OFF;
-                ulong str_add1 = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Scan_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)str_add1, set_valuel1);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Scan_GPIO_OFF);
                 }
             }
             catch (Exception e)
@@ -1075,12 +1054,10 @@ namespace AppService
             try
             {
                 Thread.Sleep(50);
-                string value = Scan_GPIO_PhysAddr;
-                uint set_valuel = Scan_GPIO_ON;
-                ulong strt_addr = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Scan_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr, set_valuel);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Scan_GPIO_ON);
                 }
             }
             catch (Exception e)
@@ -1095,12 +1072,10 @@ namespace AppService
         {
             try
             {
-                string value = Scan_GPIO_PhysAddr;
-                uint set_valuel = Scan_GPIO_OFF;
-                ulong strt_addr = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Scan_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr, set_valuel);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Scan_GPIO_OFF);
                 }
             }
             catch (Exception e)
@@ -1115,12 +1090,10 @@ namespace AppService
         {
             try
             {
-                string value = Fkey_GPIO_PhysAddr;
-                uint set_valuel = Fkey_GPIO_UP;
-                ulong strt_addr = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Fkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr, set_valuel);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Fkey_GPIO_UP);
                 }
             }
             catch
@@ -1134,12 +1107,10 @@ namespace AppService
         {
             try
             {
-                string value = Fkey_GPIO_PhysAddr;
-                uint set_valuel = Fkey_GPIO_UP;
-                ulong strt_addr = ulong.Parse(value, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Fkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr, set_valuel);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Fkey_GPIO_UP);
                 }
             }
             catch
@@ -1148,12 +1119,10 @@ namespace AppService
             }
             try
             {
-                string value1 = Pkey_GPIO_PhysAddr;
-                uint set_valuel1 = Pkey_GPIO_UP;
-                ulong strt_addr1 = ulong.Parse(value1, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Pkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr1, set_valuel1);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Pkey_GPIO_UP);
                 }
             }
             catch
@@ -1162,12 +1131,10 @@ namespace AppService
             }
             try
             {
-                string value2 = Mkey_GPIO_PhysAddr;
-                uint set_valuel2 = Mkey_GPIO_UP;
-                ulong strt_addr2 = ulong.Parse(value2, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Mkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr2, set_valuel2);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Mkey_GPIO_UP);
                 }
             }
             catch
@@ -1176,12 +1143,10 @@ namespace AppService
             }
             try
             {
-                string value3 = Nkey_GPIO_PhysAddr;
-                uint set_valuel3 = Nkey_GPIO_UP;
-                ulong strt_addr3 = ulong.Parse(value3, System.Globalization.NumberStyles.HexNumber);
+                ulong addr = ulong.Parse(Nkey_GPIO_PhysAddr, System.Globalization.NumberStyles.HexNumber);
                 if (WinIo.SetPhysLongDelegate != null)
                 {
-                    WinIo.SetPhysLongDelegate((UIntPtr)strt_addr3, set_valuel3);
+                    WinIo.SetPhysLongDelegate((UIntPtr)addr, Nkey_GPIO_UP);
                 }
             }
             catch
@@ -1224,11 +1189,9 @@ namespace AppService
         {
             try
             {
-                uint set_valuel = Torch_IO_ON;
-                ushort strt_addr = (ushort)Torch_IO_PhysAddr;
                 if (WinIo.SetPortValDelegate != null)
                 {
-                    WinIo.SetPortValDelegate(strt_addr, set_valuel, 1);
+                    WinIo.SetPortValDelegate((ushort)Torch_IO_PhysAddr, Torch_IO_ON, 1);
                 }
             }
             catch (Exception e)
@@ -1240,11 +1203,9 @@ namespace AppService
         {
             try
             {
-                uint set_valuel = Torch_IO_OFF;
-                ushort strt_addr = (ushort)Torch_IO_PhysAddr;
                 if (WinIo.SetPortValDelegate != null)
                 {
-                    WinIo.SetPortValDelegate(strt_addr, set_valuel, 1);
+                    WinIo.SetPortValDelegate((ushort)Torch_IO_PhysAddr, Torch_IO_OFF, 1);
                 }
 
             }
@@ -1258,11 +1219,9 @@ namespace AppService
         {
             try
             {
-                uint set_valuel = Scan_IO_OFF;
-                ushort strt_addr = (ushort)Scan_IO_PhysAddr;
                 if (WinIo.SetPortValDelegate != null)
                 {
-                    WinIo.SetPortValDelegate(strt_addr, set_valuel, 1);
+                    WinIo.SetPortValDelegate((ushort)Scan_IO_PhysAddr, Scan_IO_OFF, 1);
                 }
             }
             catch (Exception e)
@@ -1272,11 +1231,9 @@ namespace AppService
             try
             {
                 Thread.Sleep(50);
-                uint set_valuel = Scan_IO_ON;
-                ushort strt_addr = (ushort)Scan_IO_PhysAddr;
                 if (WinIo.SetPortValDelegate != null)
                 {
-                    WinIo.SetPortValDelegate(strt_addr, set_valuel, 1);
+                    WinIo.SetPortValDelegate((ushort)Scan_IO_PhysAddr, Scan_IO_ON, 1);
                 }
             }
             catch (Exception e)
@@ -1289,11 +1246,9 @@ namespace AppService
         {
             try
             {
-                uint set_valuel = Scan_IO_OFF;
-                ushort strt_addr = (ushort)Scan_IO_PhysAddr;
                 if (WinIo.SetPortValDelegate != null)
                 {
-                    WinIo.SetPortValDelegate(strt_addr, set_valuel, 1);
+                    WinIo.SetPortValDelegate((ushort)Scan_IO_PhysAddr, Scan_IO_OFF, 1);
                 }
             }
             catch (Exception e)
